@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TalmeRix;
+
+public partial class App : Application
+{
+}
