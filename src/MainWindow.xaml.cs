@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.IO;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -30,7 +32,7 @@ public partial class MainWindow : Window
         // A blank or missing API URL falls back to the default feed, so the first fetch always has
         // an address.
         if (string.IsNullOrWhiteSpace(_settings.ApiUrl))
-            _settings.ApiUrl = "https://servers.example/api/v1/servers/";
+            _settings.ApiUrl = AppDefaults.ApiUrl;
         _feedClient = new ServerFeedClient(_store);
         ServerItems.ItemsSource = _servers;
         ApiInput.Text = _settings.ApiUrl;

@@ -16,12 +16,23 @@ public sealed class ServerFeedClient
 
     /// <summary>
     /// Take(30) runs before the filter, so at most 30 entries are examined and fewer may survive.
-    /// Throws if an item is null.
     /// </summary>
     private static List<LauncherAnnouncement> FilterAnnouncements(List<LauncherAnnouncement> items) =>
         (items ?? [])
             .Take(30)
-            .Where(a => !string.IsNullOrWhiteSpace(a.Title) && a.Title.Length <= 100 && a.Body != null && a.Body.Length <= 800)
+            .Where(a => a != null && !string.IsNullOrWhiteSpace(a.Title) && a.Title.Length <= 100 && a.Body != null && a.Body.Length <= 800)
+            .ToList();
+
+    /// <summary>
+    /// Only "steam_only" games pass generally; "cs2_direct" is accepted solely for Id "cs2" with
+    /// app 730. Duplicate Ids keep the first, case-insensitively. The live and cached feeds share it.
+    /// </summary>
+    private static List<GameEntry> FilterGames(List<GameEntry> items) =>
+        (items ?? [])
+            .Where(g => g != null && !string.IsNullOrWhiteSpace(g.Id) && !string.IsNullOrWhiteSpace(g.Title) && g.Id.Length <= 64 && g.Title.Length <= 90 && g.SteamAppId > 0 && g.SteamAppId <= 2_000_000_000 && (g.LaunchMode == "steam_only" || (g.LaunchMode == "cs2_direct" && g.Id == "cs2" && g.SteamAppId == 730)))
+            .GroupBy(g => g.Id, StringComparer.OrdinalIgnoreCase)
+            .Select(g => g.First())
+            .Take(50)
             .ToList();
 
     public async Task<(ServerFeed Feed, string Status)> FetchAsync(string apiUrl)
@@ -56,14 +67,7 @@ public sealed class ServerFeedClient
 
             var feed = JsonSerializer.Deserialize<ServerFeed>(bytes, Options) ?? throw new InvalidDataException();
             if (feed.SchemaVersion != 1 || feed.Servers == null || feed.Servers.Count > 200) throw new InvalidDataException("Unsupported API schema");
-            // Only "steam_only" games pass generally; "cs2_direct" is accepted solely for Id "cs2"
-            // with app 730. Duplicate Ids keep the first, case-insensitively.
-            feed.Games = (feed.Games ?? [])
-                .Where(g => g != null && !string.IsNullOrWhiteSpace(g.Id) && !string.IsNullOrWhiteSpace(g.Title) && g.Id.Length <= 64 && g.Title.Length <= 90 && g.SteamAppId > 0 && g.SteamAppId <= 2_000_000_000 && (g.LaunchMode == "steam_only" || (g.LaunchMode == "cs2_direct" && g.Id == "cs2" && g.SteamAppId == 730)))
-                .GroupBy(g => g.Id, StringComparer.OrdinalIgnoreCase)
-                .Select(g => g.First())
-                .Take(50)
-                .ToList();
+            feed.Games = FilterGames(feed.Games);
             var servers = feed.Servers.Where(ServerValidation.IsValid).ToList();
             // The raw bytes are cached only after schema, size and parse checks pass, so a
             // rejected response never replaces the last good cache.
@@ -80,12 +84,7 @@ public sealed class ServerFeedClient
                 var cached = JsonSerializer.Deserialize<ServerFeed>(json, Options);
                 if (cached?.SchemaVersion == 1 && cached.Servers?.Count <= 200)
                 {
-                    // The cache path repeats the game filter but has no upper SteamAppId bound and
-                    // no de-duplication by Id, so duplicates survive here.
-                    cached.Games = (cached.Games ?? [])
-                        .Where(g => g != null && !string.IsNullOrWhiteSpace(g.Id) && !string.IsNullOrWhiteSpace(g.Title) && g.Id.Length <= 64 && g.Title.Length <= 90 && g.SteamAppId > 0 && (g.LaunchMode == "steam_only" || (g.LaunchMode == "cs2_direct" && g.Id == "cs2" && g.SteamAppId == 730)))
-                        .Take(50)
-                        .ToList();
+                    cached.Games = FilterGames(cached.Games);
                     cached.Servers = cached.Servers.Where(ServerValidation.IsValid).ToList();
                     cached.Announcements = FilterAnnouncements(cached.Announcements);
                     return (cached, "نسخه ذخیره‌شده؛ امکان به‌روزرسانی وجود ندارد");
