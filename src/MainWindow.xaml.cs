@@ -19,6 +19,7 @@ public partial class MainWindow : Window
     private SteamInstallation _steam = new("", "", false, false);
     private readonly SecureUpdater _updater = new();
     private bool _refreshRunning;
+    private bool _refreshAgain;
     private SignedRelease? _newRelease;
     private List<ServerEntry> _apiServers = [];
     private List<GameEntry> _apiGames = [];
@@ -169,7 +170,9 @@ public partial class MainWindow : Window
 
     private async Task RefreshStatusesAsync()
     {
-        if (_refreshRunning) return;
+        // A call while a refresh runs asks for one more pass, so a list rebuilt meanwhile still
+        // gets its statuses.
+        if (_refreshRunning) { _refreshAgain = true; return; }
         _refreshRunning = true;
         try
         {
@@ -185,6 +188,7 @@ public partial class MainWindow : Window
             Notify("بررسی وضعیت سرورها پایان یافت. پاسخ UDP به‌معنی تضمین ورود به Steam نیست.");
         }
         finally { _refreshRunning = false; }
+        if (_refreshAgain) { _refreshAgain = false; await RefreshStatusesAsync(); }
     }
 
     private async void Refresh_Click(object sender, RoutedEventArgs e) => await LoadFromApiAsync();

@@ -10,14 +10,16 @@ public static class SteamLocator
 {
     public static SteamInstallation Detect(string? savedSteamPath)
     {
+        using var userSteam = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam");
+        using var machineSteam = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam");
         // Order sets priority: the saved path wins, then registry values, then the Program Files
         // (x86) default. The first that exists on disk is used.
         var candidates = new[]
         {
             savedSteamPath,
-            Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamExe")?.ToString(),
-            Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")?.GetValue("SteamPath")?.ToString(),
-            Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam")?.GetValue("InstallPath")?.ToString(),
+            userSteam?.GetValue("SteamExe")?.ToString(),
+            userSteam?.GetValue("SteamPath")?.ToString(),
+            machineSteam?.GetValue("InstallPath")?.ToString(),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam", "steam.exe")
         }
         .Where(p => !string.IsNullOrWhiteSpace(p))
