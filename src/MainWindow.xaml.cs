@@ -296,8 +296,8 @@ public partial class MainWindow : Window
         // Captured in a local because a feed reload during the download sets _newRelease to null
         // or to a different release.
         var release = _newRelease;
-        var ok = MessageBox.Show($"نسخه {release.Version} دریافت و پس از بررسی امضا و SHA-256 نصب شود؟", "آپدیت امن لانچر", MessageBoxButton.YesNo, MessageBoxImage.Question);
-        if (ok != MessageBoxResult.Yes) return;
+        var answer = MessageBox.Show($"نسخه {release.Version} دریافت و پس از بررسی امضا و SHA-256 نصب شود؟", "آپدیت امن لانچر", MessageBoxButton.YesNo, MessageBoxImage.Question);
+        if (answer != MessageBoxResult.Yes) return;
         try
         {
             UpdateText.Text = "در حال دریافت فایل نصب امضاشده...";

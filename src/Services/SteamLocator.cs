@@ -14,7 +14,7 @@ public static class SteamLocator
         using var machineSteam = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Valve\Steam");
         // Order sets priority: the saved path wins, then registry values, then the Program Files
         // (x86) default. The first that exists on disk is used.
-        var candidates = new[]
+        var steamExe = new[]
         {
             savedSteamPath,
             userSteam?.GetValue("SteamExe")?.ToString(),
@@ -28,9 +28,9 @@ public static class SteamLocator
         .FirstOrDefault(File.Exists) ?? "";
 
         // Empty means no candidate existed, so neither Steam nor CS2 is reported.
-        if (candidates.Length == 0) return new SteamInstallation("", "", false, false);
+        if (steamExe.Length == 0) return new SteamInstallation("", "", false, false);
 
-        var root = Path.GetDirectoryName(candidates)!;
+        var root = Path.GetDirectoryName(steamExe)!;
         var libraries = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { root };
         var vdf = Path.Combine(root, "steamapps", "libraryfolders.vdf");
         if (File.Exists(vdf))
@@ -61,11 +61,11 @@ public static class SteamLocator
                 if (installDir.Contains('/') || installDir.Contains('\\') || installDir is "." or "..") continue;
                 var gamePath = Path.Combine(library, "steamapps", "common", installDir);
                 if (File.Exists(Path.Combine(gamePath, "game", "bin", "win64", "cs2.exe")))
-                    return new SteamInstallation(candidates, gamePath, true, true);
+                    return new SteamInstallation(steamExe, gamePath, true, true);
             }
             catch (IOException) { }
         }
         // Steam was found but no library held a manifest with cs2.exe present.
-        return new SteamInstallation(candidates, "", true, false);
+        return new SteamInstallation(steamExe, "", true, false);
     }
 }
