@@ -113,7 +113,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void GameSelector_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void GameSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_populatingGames) return;
         if (_settings is null || GameSelector.SelectedItem is not GameEntry game) return;
@@ -158,8 +158,7 @@ public partial class MainWindow : Window
         UpdatePanel.Visibility = Visibility.Collapsed;
         try
         {
-            var release = await _updater.CheckAsync();
-            _newRelease = release;
+            _newRelease = await _updater.CheckAsync();
             if (_newRelease is not null) { UpdateText.Text = $"نسخه جدید {_newRelease.Version} آماده دریافت امن است."; UpdatePanel.Visibility = Visibility.Visible; }
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidDataException or System.Security.Cryptography.CryptographicException or InvalidOperationException or FormatException or ArgumentException) { Notify("بررسی آپدیت ناموفق بود؛ هیچ فایل اجرایی نامعتبر دانلود نخواهد شد."); }

@@ -68,11 +68,10 @@ public sealed class ServerFeedClient
             var feed = JsonSerializer.Deserialize<ServerFeed>(bytes, Options) ?? throw new InvalidDataException();
             if (feed.SchemaVersion != 1 || feed.Servers == null || feed.Servers.Count > 200) throw new InvalidDataException("Unsupported API schema");
             feed.Games = FilterGames(feed.Games);
-            var servers = feed.Servers.Where(ServerValidation.IsValid).ToList();
+            feed.Servers = feed.Servers.Where(ServerValidation.IsValid).ToList();
             // The raw bytes are cached only after schema, size and parse checks pass, so a
             // rejected response never replaces the last good cache.
             File.WriteAllBytes(_store.CachePath, bytes);
-            feed.Servers = servers;
             feed.Announcements = FilterAnnouncements(feed.Announcements);
             return (feed, "اطلاعات تازه از API داخلی");
         }
